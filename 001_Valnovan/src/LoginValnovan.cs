@@ -38,6 +38,8 @@ namespace Valnovan
 
             _logger = _createLogger(context);
             _settings = _loadSettings(context);
+            // Made again now that the settings hold the user's LogLevel override.
+            _logger = _createLogger(context);
             _client = _createClient(context);
 
             // The command window is created last because it reads and overwrites "Prompts" and
@@ -220,7 +222,7 @@ namespace Valnovan
             return Logger.Create(
                 Logger.TargetDirectoryType.FOR_USER,
                 null,
-                "ValnovanWin" + context + ".log", (LogLevel)_getLogLevel()
+                "ValnovanWin" + context + ".log", (LogLevel)(_settings == null ? _getLogLevel() : (int)_settings["LogLevel"])
                 );
         }
 
@@ -330,7 +332,7 @@ namespace Valnovan
             settings["context"] = context;
 
             // HKLM
-            using (RegistryKey keyHandle = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Policies\\Valnovan Security\\DrameTra"))
+            using (RegistryKey keyHandle = Registry.LocalMachine.OpenSubKey(ValnovanConstants.REGISTRY_LOCAL_MACHINE_POLICY_KEY_PATH))
             {
                 settings["IKey"] = keyHandle.GetValue("IKey", "").ToString();
                 settings["Host"] = keyHandle.GetValue("Host", "").ToString();
@@ -358,7 +360,7 @@ namespace Valnovan
         protected virtual void _loadUserSettings(Dictionary<string, object> settings)
         {
             // HKCU
-            using (RegistryKey keyHandle = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Valnovan Security\\DrameTra"))
+            using (RegistryKey keyHandle = Registry.CurrentUser.OpenSubKey(ValnovanConstants.REGISTRY_CURRENT_USER_KEY_PATH))
             {
                 if (keyHandle == null) return;
 
@@ -383,7 +385,7 @@ namespace Valnovan
         /// </summary>
         protected virtual int _getLogLevel()
         {
-            RegistryKey keyHandle = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Policies\\Valnovan Security\\DrameTra");
+            RegistryKey keyHandle = Registry.LocalMachine.OpenSubKey(ValnovanConstants.REGISTRY_LOCAL_MACHINE_POLICY_KEY_PATH);
             if (keyHandle == null)
                 return (int)LogLevel.INFO; // Default to INFO if key handle cannot be opened
 
@@ -392,7 +394,7 @@ namespace Valnovan
 
         protected virtual string _getSKey()
         {
-            RegistryKey keyHandle = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Valnovan Security\\DrameTra");
+            RegistryKey keyHandle = Registry.LocalMachine.OpenSubKey(ValnovanConstants.REGISTRY_LOCAL_MACHINE_KEY_PATH);
             if (keyHandle == null)
                 return ""; // Default to empty string if key handle cannot be opened
 

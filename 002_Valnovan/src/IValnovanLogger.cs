@@ -1,0 +1,9 @@
+namespace ValnovanUtil
+{
+    public interface IValnovanLogger
+    {
+        void WriteLine(string text, LogLevel level);
+
+        void AppendDebugLine(string text);
+    }
+}
