@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -63,6 +64,12 @@ namespace Valnovan.Tests
             Assert.Equal(1, Login(User, "1\n", "valnovan_auth_option", "9"));
             Assert.Contains("Invalid option.  Try again", Out);
             Assert.Empty(Last.AuthCalls);
+
+            // An empty option is no passcode, so the menu is shown; with nothing to read the attempt fails.
+            int before = Out.Length;
+            var phone = new Dictionary<string, object> { { "device", "P1" }, { "type", "phone" }, { "capabilities", new List<object> { "push" } } };
+            Assert.ThrowsAny<Exception>(() => new ReadOnlyCommandWindow("").GetAuthParameters(new List<object> { phone }, false));
+            Assert.Contains("Enter a passcode or select one of the following options:", Out.Substring(before));
         }
 
         [Fact]

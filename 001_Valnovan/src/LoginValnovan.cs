@@ -334,8 +334,8 @@ namespace Valnovan
             // HKLM
             using (RegistryKey keyHandle = Registry.LocalMachine.OpenSubKey(ValnovanConstants.REGISTRY_LOCAL_MACHINE_POLICY_KEY_PATH))
             {
-                settings["IKey"] = keyHandle.GetValue("IKey", "").ToString();
-                settings["Host"] = keyHandle.GetValue("Host", "").ToString();
+                settings["IKey"] = keyHandle?.GetValue("IKey", "").ToString() ?? "";
+                settings["Host"] = keyHandle?.GetValue("Host", "").ToString() ?? "";
 
                 settings["FailOpen"] = SafeGetDwordEncodedBool(keyHandle, "FailOpen", false);
                 settings["ShowHostnameInPushPrompt"] = SafeGetDwordEncodedBool(keyHandle, "ShowHostnameInPushPrompt", true);
@@ -385,11 +385,13 @@ namespace Valnovan
         /// </summary>
         protected virtual int _getLogLevel()
         {
-            RegistryKey keyHandle = Registry.LocalMachine.OpenSubKey(ValnovanConstants.REGISTRY_LOCAL_MACHINE_POLICY_KEY_PATH);
-            if (keyHandle == null)
-                return (int)LogLevel.INFO; // Default to INFO if key handle cannot be opened
+            using (RegistryKey keyHandle = Registry.LocalMachine.OpenSubKey(ValnovanConstants.REGISTRY_LOCAL_MACHINE_POLICY_KEY_PATH))
+            {
+                if (keyHandle == null)
+                    return (int)LogLevel.INFO; // Default to INFO if key handle cannot be opened
 
-            return SafeGetIntegerValue(keyHandle, "LogLevel", 6, (int)LogLevel.INFO);
+                return SafeGetIntegerValue(keyHandle, "LogLevel", 6, (int)LogLevel.INFO);
+            }
         }
 
         protected virtual string _getSKey()

@@ -54,7 +54,7 @@ namespace Valnovan
             // The option is read once to decide whether to show the menu, then rewound so the
             // later read sees the same text.
             var response = ReadAndResetReader();
-            if (response.Length > numberOfOptions.ToString().Length)
+            if (response != null && response.Length > numberOfOptions.ToString().Length)
             {
                 // Passcode will not display all of the immediate options
                 return false;
