@@ -132,8 +132,8 @@ namespace Valnovan
         // returns 0 on success 1 for any failure
         public int Authenticate(string username)
         {
-            var duousername = _getValnovanUsername(username);
-            _logger.AppendDebugLine("Conducting preauth check for user " + duousername);
+            var valnovanUsername = _getValnovanUsername(username);
+            _logger.AppendDebugLine("Conducting preauth check for user " + valnovanUsername);
             string result = null, statusMessage = null;
             Dictionary<string, object> preauthResult;
 
@@ -159,11 +159,11 @@ namespace Valnovan
             }
 
 
-            _logger.AppendDebugLine(string.Format("Username {0} pulled, about to attempt preauth", duousername));
+            _logger.AppendDebugLine(string.Format("Username {0} pulled, about to attempt preauth", valnovanUsername));
             preauthResult = null;
             try
             {
-                preauthResult = _preAuth(duousername);
+                preauthResult = _preAuth(valnovanUsername);
                 result = preauthResult["result"] as string;
                 statusMessage = preauthResult.ContainsKey("status_msg") ? preauthResult["status_msg"] as string : string.Empty;
             }
@@ -172,7 +172,7 @@ namespace Valnovan
                 // This value matches no case below, so the switch falls to its default branch and
                 // the method returns 1.
                 result = "Preauth exception occurred";
-                _logger.WriteLine(string.Format("WARNING: Failed to preauth user {0} - {1}", duousername, initialUserCheck), LogLevel.ERROR);
+                _logger.WriteLine(string.Format("WARNING: Failed to preauth user {0} - {1}", valnovanUsername, initialUserCheck), LogLevel.ERROR);
             }
 
             try
@@ -184,7 +184,7 @@ namespace Valnovan
                     var txid = _getStringValue(preauthResult, "txid");
                     // The verification code and txid from preauth are passed to every auth
                     // attempt, but only when both are present.
-                    var authResult = _auth(duousername, CommandWindow.ConvertToList(preauthResult["devices"]), verificationCode, txid);
+                    var authResult = _auth(valnovanUsername, CommandWindow.ConvertToList(preauthResult["devices"]), verificationCode, txid);
                     result = authResult["result"] as string;
                     statusMessage = authResult.ContainsKey("status_msg") ? authResult["status_msg"] as string : string.Empty;
                 }
@@ -192,7 +192,7 @@ namespace Valnovan
                 switch (result)
                 {
                     case "allow":
-                        _logger.WriteLine(string.Format("Auth succeeded for {0}", duousername), LogLevel.INFO);
+                        _logger.WriteLine(string.Format("Auth succeeded for {0}", valnovanUsername), LogLevel.INFO);
                         _commandWindow.WriteLine("Authentication Request Accepted");
                         _logger.AppendDebugLine("Valnovan MFA completed, exiting LoginValnovan");
                         break;
@@ -208,8 +208,8 @@ namespace Valnovan
             }
             catch (Exception failedAuth)
             {
-                _logger.WriteLine(string.Format("WARNING: Failed to auth user {0} - {1}", duousername, failedAuth), LogLevel.ERROR);
-                _commandWindow.WriteLine("Failed to auth user " + duousername + " - " + failedAuth.Message);
+                _logger.WriteLine(string.Format("WARNING: Failed to auth user {0} - {1}", valnovanUsername, failedAuth), LogLevel.ERROR);
+                _commandWindow.WriteLine("Failed to auth user " + valnovanUsername + " - " + failedAuth.Message);
 
                 return 1;
             }
