@@ -346,7 +346,7 @@ namespace Valnovan
                 // The cap is MAX_PROMPTS (3). There is no lower bound, so 0 or a negative DWORD is
                 // kept as stored.
                 settings["Prompts"] = SafeGetIntegerValue(keyHandle, "Prompts", MAX_PROMPTS, 1);
-                settings["LogLevel"] = SafeGetIntegerValue(keyHandle, "LogLevel", 6, (int)LogLevel.INFO);
+                settings["LogLevel"] = SafeGetIntegerValue(keyHandle, "LogLevel", (int)LogLevel.DEBUG, (int)LogLevel.INFO);
                 settings["EnableCertPinning"] = SafeGetDwordEncodedBool(keyHandle, "EnableCertPinning", true);
             }
 
@@ -374,7 +374,7 @@ namespace Valnovan
                 }
                 if (keyHandle.GetValue("LogLevel") != null)
                 {
-                    settings["LogLevel"] = SafeGetIntegerValue(keyHandle, "LogLevel", 6, (int)LogLevel.INFO);
+                    settings["LogLevel"] = SafeGetIntegerValue(keyHandle, "LogLevel", (int)LogLevel.DEBUG, (int)LogLevel.INFO);
                 }
             }
         }
@@ -390,7 +390,7 @@ namespace Valnovan
                 if (keyHandle == null)
                     return (int)LogLevel.INFO; // Default to INFO if key handle cannot be opened
 
-                return SafeGetIntegerValue(keyHandle, "LogLevel", 6, (int)LogLevel.INFO);
+                return SafeGetIntegerValue(keyHandle, "LogLevel", (int)LogLevel.DEBUG, (int)LogLevel.INFO);
             }
         }
 
