@@ -32,7 +32,7 @@ namespace Valnovan
             if (listOrArrayList is System.Collections.ArrayList)
             {
                 // Empty array lists return an empty list
-                return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<object>((System.Collections.ArrayList)listOrArrayList));
+                return ((System.Collections.ArrayList)listOrArrayList).Cast<object>().ToList();
             }
             return (List<object>)listOrArrayList;
         }

@@ -405,12 +405,7 @@ namespace Valnovan
 
         protected virtual bool _shouldFailOpen()
         {
-            bool failOpen = false;
-            if ((bool)_settings["FailOpen"])
-            {
-                failOpen = true;
-            }
-            return failOpen;
+            return (bool)_settings["FailOpen"];
         }
 
         protected virtual bool _shouldAutoPush()
@@ -520,7 +515,6 @@ namespace Valnovan
                 }
 
                 string statusMessage = null;
-                authResult = null;
 
                 var parameters = _commandWindow.GetAuthParameters(devices, autopush);
                 parameters["username"] = username;
@@ -622,7 +616,7 @@ namespace Valnovan
                 value = keyHandle.GetValue(settingName);
                 if (value != null && value is int)
                 {
-                    booleanValue = ((int)value != 0) ? true : false;
+                    booleanValue = (int)value != 0;
                 }
             }
             catch
